@@ -234,9 +234,9 @@ internal static class UpscaleMenu
             ? Text("dlss.missing.DriverVersion",
                 driver, minimum)
             : MissingText(missing);
-        // An explicitly chosen upscaler names both brands; the Off setting gets the automatic
+        // An explicitly chosen upscaler names both brands; the Auto setting gets the automatic
         // wording.
-        return Plugin.Upscaler.Value != UpscalerMethod.Off
+        return Plugin.Upscaler.Value != UpscalerMethod.Auto
             ? UIText.Key("upscaler.fallback",
                 Brand(UpscalerMethod.DLSS), Brand(method),
                 reason)
