@@ -7,7 +7,6 @@ namespace ForgeVisual
 
     public sealed class OutlineHandle
     {
-        internal EnemyAgent Enemy;
         public void Remove() => Outlines.Drawn.Remove(this);
     }
 
@@ -18,7 +17,7 @@ namespace ForgeVisual
 
         public static OutlineHandle Add(string owner, EnemyAgent enemy, OutlineColor color, int priority, float pulse, bool throughWalls)
         {
-            var handle = new OutlineHandle { Enemy = enemy };
+            var handle = new OutlineHandle();
             Drawn.Add(handle);
             return handle;
         }

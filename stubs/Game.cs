@@ -50,7 +50,7 @@ public sealed class PreLitVolume : Behaviour
     public void CollectCommands() => (m_width, m_height) = (Screen.width, Screen.height);
 }
 
-public enum eCM_MenuPage { Main, Settings }
+public enum eCM_MenuPage { Settings = 1 }
 public enum eFocusState { FPS, MainMenu, Map, ComputerTerminal }
 
 public static class FocusStateManager

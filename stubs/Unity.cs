@@ -58,13 +58,13 @@ namespace UnityEngine
         public T GetComponent<T>() where T : Component => Components.OfType<T>().FirstOrDefault(c => !c.WasCollected);
     }
 
-    public enum CameraClearFlags { Skybox = 1, Depth = 3, Nothing = 4 }
+    public enum CameraClearFlags { Skybox = 1, Nothing = 4 }
     public enum RenderingPath { Forward = 1, DeferredShading = 3 }
-    [Flags] public enum DepthTextureMode { None = 0, Depth = 1, DepthNormals = 2, MotionVectors = 4 }
+    [Flags] public enum DepthTextureMode { Depth = 1, MotionVectors = 4 }
 
     public sealed class Camera : Behaviour
     {
-        public enum MonoOrStereoscopicEye { Left, Right, Mono }
+        public enum MonoOrStereoscopicEye { Mono = 2 }
         private readonly Dictionary<CameraEvent, List<CommandBuffer>> _buffers = new();
         private Matrix4x4? _projection;
         private RenderTexture _depthTexture, _motionTexture;
@@ -349,7 +349,7 @@ namespace UnityEngine.Rendering.PostProcessing
 {
     public sealed class PostProcessLayer : Behaviour
     {
-        public enum Antialiasing { None, FastApproximateAntialiasing, SubpixelMorphologicalAntialiasing, TemporalAntialiasing }
+        public enum Antialiasing { None, TemporalAntialiasing = 3 }
         public Antialiasing antialiasingMode { get; set; }
     }
 }

@@ -144,13 +144,15 @@ void ForgeGeneration(int kind, int reflex_mode, int frame_limit)
 
 int ForgeRead(int what)
 {
-    Card c = card();
     switch (what) {
     case 0: return state;
     case 1: return present;
     case 2: return backend;
     case 3: return generating;
     case 4: return evaluations;
+    }
+    Card c = card();
+    switch (what) {
     case 5: return strcasecmp(c.vendor, "NVIDIA") == 0;
     case 6: return c.series;
     case 7: return c.driver;
