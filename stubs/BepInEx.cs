@@ -78,7 +78,7 @@ namespace BepInEx.Configuration
 
     public sealed class ConfigDescription(string description, AcceptableValueBase acceptableValues = null)
     {
-        public string Description { get; } = description;
+        internal string Description { get; } = description;
         internal AcceptableValueBase AcceptableValues { get; } = acceptableValues;
     }
 

@@ -55,7 +55,7 @@ public enum eFocusState { FPS, MainMenu, Map, ComputerTerminal }
 
 public static class FocusStateManager
 {
-    public static eFocusState CurrentState { get; set; } = eFocusState.FPS;
+    public static eFocusState CurrentState { get; private set; } = eFocusState.FPS;
     public static void EnterMenu(eCM_MenuPage page, bool force) => CurrentState = eFocusState.MainMenu;
     public static void ExitMenu(bool force) => CurrentState = eFocusState.FPS;
 }

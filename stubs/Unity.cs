@@ -74,8 +74,6 @@ namespace UnityEngine
         public bool allowMSAA { get; set; } = true;
         public float depth { get; set; }
         public float fieldOfView { get; set; } = 60f;
-        public float nearClipPlane { get; set; } = 0.1f;
-        public float farClipPlane { get; set; } = 1000f;
         public int cullingMask { get; set; } = -1;
         public CameraClearFlags clearFlags { get; set; } = CameraClearFlags.Skybox;
         public RenderingPath renderingPath { get; set; } = RenderingPath.DeferredShading;
@@ -87,13 +85,13 @@ namespace UnityEngine
         public int commandBufferCount => _buffers.Values.Sum(list => list.Count);
 
         /// <summary>Unity's OpenGL-style perspective from the field of view, the target's aspect and the
-        /// clip planes, unless a projection was set.</summary>
+        /// clip planes (0.1 and 1000), unless a projection was set.</summary>
         public Matrix4x4 projectionMatrix
         {
             get
             {
                 if (_projection is { } set) return set;
-                float f = 1f / MathF.Tan(fieldOfView * MathF.PI / 360f), n = nearClipPlane, r = farClipPlane;
+                float f = 1f / MathF.Tan(fieldOfView * MathF.PI / 360f), n = 0.1f, r = 1000f;
                 return new Matrix4x4 { m00 = f * pixelHeight / pixelWidth, m11 = f, m22 = -(r + n) / (r - n), m23 = -2f * r * n / (r - n), m32 = -1f };
             }
             set => _projection = value;
@@ -193,7 +191,7 @@ namespace UnityEngine
         public RenderTexture(int width, int height, int depth, RenderTextureFormat format, RenderTextureReadWrite readWrite) =>
             (this.width, this.height) = (width, height);
         public static RenderTexture active { get; set; }
-        public int antiAliasing { get; set; } = 1;
+        public int antiAliasing => 1;
         public bool enableRandomWrite { get; set; }
         public bool useMipMap { get; set; }
         public bool IsCreated() => _created;
@@ -257,7 +255,7 @@ namespace UnityEngine
         private static int _width = 1920, _height = 1080;
         public static int width { [MethodImpl(MethodImplOptions.NoInlining)] get => _width; }
         public static int height { [MethodImpl(MethodImplOptions.NoInlining)] get => _height; }
-        public static FullScreenMode fullScreenMode { get; set; } = FullScreenMode.FullScreenWindow;
+        public static FullScreenMode fullScreenMode { get; private set; } = FullScreenMode.FullScreenWindow;
         public static void SetResolution(int width, int height, FullScreenMode mode) =>
             (_width, _height, fullScreenMode) = (width, height, mode);
     }
