@@ -493,6 +493,7 @@ internal static partial class WorldPass
         _standIn?.Dispose();
         _standIn = null;
         if (_hud != null && !_hud.WasCollected) _hud.enabled = true;
+        _hud = null;
         if (_presenter != null && !_presenter.WasCollected) _presenter.enabled = false;
         _presenting = false;
         if (_presentHud != null && !_presentHud.WasCollected)
@@ -506,6 +507,7 @@ internal static partial class WorldPass
         _presentHud = null;
         _hudMaterial = null;
         if (_layer != null && !_layer.WasCollected) _layer.antialiasingMode = _layerMode;
+        _layer = null;
         ScreenSpace.Clear();
         MipBias.Restore();
         ReleaseTargets();

@@ -26,11 +26,11 @@ public class MenuTests
         Assert.Contains("[Off] | Auto | NVIDIA® DLSS | AMD FSR™ (enabled) - A generated frame", rows[4]);
         Assert.Contains("(enabled) - Low latency with DLSS Frame Generation.", rows[6]);
 
-        Host.Level("NVIDIA 30 522.25 on");
+        Host.Level("NVIDIA 30 520.10 on");
         Plugin.Upscaler.Value = UpscalerMethod.DLSS;
         Host.Frames(2);
         rows = Rows();
-        Assert.EndsWith("- NVIDIA® DLSS cannot run on this PC (the NVIDIA driver 522.25 is older than 531.18, the oldest it takes); AMD FSR™ runs instead.", rows[0]);
+        Assert.EndsWith("- NVIDIA® DLSS cannot run on this PC (the NVIDIA driver 520.10 is older than 531.18, the oldest it takes); AMD FSR™ runs instead.", rows[0]);
         Assert.EndsWith("(disabled) - Only while NVIDIA® DLSS runs.", rows[2]);
         Assert.EndsWith("- AMD FSR™ Frame Generation gets the picture without the HUD. Turn it off if the HUD flickers or doubles.", rows[5]);
         Assert.EndsWith("(disabled) - Runs with DLSS Frame Generation only, not with AMD FSR™ Frame Generation.", rows[7]);
@@ -39,7 +39,7 @@ public class MenuTests
         Plugin.FrameGeneration.Value = FrameGenerationMethod.DLSS;
         Host.Frames(2);
         rows = Rows();
-        Assert.EndsWith("- Auto: NVIDIA® DLSS cannot run on this PC (the NVIDIA driver 522.25 is older than 531.18, the oldest it takes); AMD FSR™ runs instead.", rows[0]);
+        Assert.EndsWith("- Auto: NVIDIA® DLSS cannot run on this PC (the NVIDIA driver 520.10 is older than 531.18, the oldest it takes); AMD FSR™ runs instead.", rows[0]);
         Assert.EndsWith("- DLSS Frame Generation cannot run on this PC (the NVIDIA driver is too old); AMD FSR™ Frame Generation runs instead.", rows[4]);
     }
 

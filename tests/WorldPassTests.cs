@@ -32,8 +32,11 @@ public class WorldPassTests
         Plugin.Upscaler.Value = UpscalerMethod.Off;
         Host.Frames(1);
         readback = WorldPass.Readback();
-        foreach (var part in new[] { "active=False", "target=screen", "clusters=2560x1440", "hudApply=on", "presenting=False", "mipTextures=0", "stackAA=TemporalAntialiasing" })
+        foreach (var part in new[] { "active=False", "target=screen", "clusters=2560x1440", "hudApply=none", "presenting=False", "mipTextures=0", "stackAA=none playerAA=TemporalAntialiasing" })
             Assert.Contains(part, readback);
+        Assert.True(WorldCamera.GetComponent<UI_Apply>().enabled);
+        Assert.Equal(UnityEngine.Rendering.PostProcessing.PostProcessLayer.Antialiasing.TemporalAntialiasing,
+            ForgeCore.Players.Local.FPSCamera.postProcessing.m_ppLayer.antialiasingMode);
         Assert.Equal((0f, 0.25f, -0.5f), (Host.Texture("world 0").mipMapBias, Host.Texture("world 1").mipMapBias, Host.Texture("world 2").mipMapBias));
         Assert.DoesNotContain("ForgeFrameGen DLSS", WorldPass.CommandBuffers());
         Assert.Equal(0f, WorldCamera.projectionMatrix.m02);
