@@ -51,7 +51,7 @@ public sealed class PreLitVolume : Behaviour
 }
 
 public enum eCM_MenuPage { Settings = 1 }
-public enum eFocusState { FPS, MainMenu, Map, ComputerTerminal }
+public enum eFocusState { FPS, MainMenu }
 
 public static class FocusStateManager
 {

@@ -58,8 +58,8 @@ namespace UnityEngine
         public T GetComponent<T>() where T : Component => Components.OfType<T>().FirstOrDefault(c => !c.WasCollected);
     }
 
-    public enum CameraClearFlags { Skybox = 1, Nothing = 4 }
-    public enum RenderingPath { Forward = 1, DeferredShading = 3 }
+    public enum CameraClearFlags { Nothing = 4 }
+    public enum RenderingPath { Forward = 1 }
     [Flags] public enum DepthTextureMode { Depth = 1, MotionVectors = 4 }
 
     public sealed class Camera : Behaviour
@@ -75,8 +75,8 @@ namespace UnityEngine
         public float depth { get; set; }
         public float fieldOfView { get; set; } = 60f;
         public int cullingMask { get; set; } = -1;
-        public CameraClearFlags clearFlags { get; set; } = CameraClearFlags.Skybox;
-        public RenderingPath renderingPath { get; set; } = RenderingPath.DeferredShading;
+        public CameraClearFlags clearFlags { get; set; }
+        public RenderingPath renderingPath { get; set; }
         public bool useOcclusionCulling { get; set; } = true;
         public bool useJitteredProjectionMatrixForTransparentRendering { get; set; }
         public DepthTextureMode depthTextureMode { get; set; }
@@ -248,7 +248,7 @@ namespace UnityEngine
         public static int frameCount { get; internal set; }
     }
 
-    public enum FullScreenMode { ExclusiveFullScreen, FullScreenWindow, MaximizedWindow, Windowed }
+    public enum FullScreenMode { ExclusiveFullScreen, FullScreenWindow }
 
     public static class Screen
     {
@@ -266,7 +266,7 @@ namespace UnityEngine
         public static bool usesReversedZBuffer => true;
     }
 
-    public enum ColorSpace { Gamma, Linear }
+    public enum ColorSpace { Linear = 1 }
 
     public static class QualitySettings
     {
