@@ -53,10 +53,10 @@ static Card card(void)
     Card c = { "AMD", 0, 0, 1 };
     const char *described = getenv("FORGE_FRAMEGEN_CARD");
     char scheduling[8] = "on";
-    int major = 0, minor = 0;
+    double driver = 0;
     if (described && *described) {
-        sscanf(described, "%15s %d %d.%d %7s", c.vendor, &c.series, &major, &minor, scheduling);
-        c.driver = major * 100 + minor;
+        sscanf(described, "%15s %d %lf %7s", c.vendor, &c.series, &driver, scheduling);
+        c.driver = (int)(driver * 100 + 0.5);
         c.scheduling = strcasecmp(scheduling, "off") != 0;
     }
     return c;
