@@ -52,7 +52,7 @@ internal static partial class WorldPass
     static int _lastFrame = -1;
     static float _signJitterX = 1f, _signJitterY = 1f, _signMotionX = 1f, _signMotionY = 1f;
     static int _flipRows = 1;
-    static readonly Dictionary<string, (float, int)> ProbeLast = new();
+    static readonly Dictionary<string, (double, int)> ProbeLast = new();
     static readonly Dictionary<(int, int, TextureFormat), Texture2D> ProbeReadback = new();
 
     #endregion
@@ -329,7 +329,7 @@ internal static partial class WorldPass
         bool seen = ProbeLast.TryGetValue(name, out var last);
         text.Append(" changed=").Append(seen ? Math.Abs(last.Item1 - signature) > 1e-6 ? "yes" : "no" : "first")
             .Append(seen ? "@" + (Time.frameCount - last.Item2) + "f" : "");
-        ProbeLast[name] = ((float)signature, Time.frameCount);
+        ProbeLast[name] = (signature, Time.frameCount);
         for (int channel = 0; channel < 4; channel++)
         {
             double mean = sums[channel] / 192;
