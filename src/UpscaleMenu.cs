@@ -81,7 +81,7 @@ internal static class UpscaleMenu
         ];
 
         // Reset is passed here so the page's reset button restores every entry these rows edit.
-        UIKit.Mod("EvtaNix.ForgeFrameGen").AddSettings(Name, default(SettingsBlock), rows, Reset);
+        UIKit.Mod(Plugin.Id).AddSettings(Name, default(SettingsBlock), rows, Reset);
     }
 
     private static SettingsChoice Choice<T>(
@@ -141,7 +141,7 @@ internal static class UpscaleMenu
         }
     }
 
-    internal static string Rows() => UIKit.Mod("EvtaNix.ForgeFrameGen").SettingsReadback(Name);
+    internal static string Rows() => UIKit.Mod(Plugin.Id).SettingsReadback(Name);
 
     internal static string Show(int window)
     {
@@ -252,7 +252,7 @@ internal static class UpscaleMenu
             ? "dlssg.missing.Gpu" : "dlss.missing." + missing);
 
     private static string Text(string key, params object[] args) =>
-        UIKit.Mod("EvtaNix.ForgeFrameGen").Text(key, args);
+        UIKit.Mod(Plugin.Id).Text(key, args);
 
     private static string Brand(UpscalerMethod method) =>
         method == UpscalerMethod.FSR

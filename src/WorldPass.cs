@@ -66,7 +66,7 @@ internal static partial class WorldPass
     internal static void Load()
     {
         if (!DlssBridge.Loaded) return;
-        ForgeCore.Frame.OnLateUpdate("EvtaNix.ForgeFrameGen", FollowWorldCamera);
+        ForgeCore.Frame.OnLateUpdate(Plugin.Id, FollowWorldCamera);
         Plugin.Upscaler.SettingChanged += (_, _) =>
         {
             Stop();
@@ -79,7 +79,7 @@ internal static partial class WorldPass
             if (_active) MipBias.Apply(Bias());
             LogCounters();
         };
-        ForgeCore.Frame.OnQuit("EvtaNix.ForgeFrameGen", LogCounters);
+        ForgeCore.Frame.OnQuit(Plugin.Id, LogCounters);
     }
 
     static void LogCounters()
@@ -95,7 +95,7 @@ internal static partial class WorldPass
     static void SyncPreCull()
     {
         bool want = Plugin.UpscalerOn || _active;
-        if (want && _preCull == null) _preCull = ForgeCore.Frame.OnPreCull("EvtaNix.ForgeFrameGen", PreCull);
+        if (want && _preCull == null) _preCull = ForgeCore.Frame.OnPreCull(Plugin.Id, PreCull);
         else if (!want && _preCull != null) { _preCull.Dispose(); _preCull = null; }
     }
 
@@ -260,7 +260,7 @@ internal static partial class WorldPass
             }
         }
         if (nearest == null) return "no live enemy";
-        _outline = ForgeVisual.Outlines.Add("EvtaNix.ForgeFrameGen", nearest, new ForgeVisual.OutlineColor(1f, 0.2f, 0.1f, 1f), 100, 0f, true);
+        _outline = ForgeVisual.Outlines.Add(Plugin.Id, nearest, new ForgeVisual.OutlineColor(1f, 0.2f, 0.1f, 1f), 100, 0f, true);
         Vector3 look = nearest.transform.position;
         return "outlined " + nearest.name + " look " + look.x.ToString("0.##") + " " + (look.y + 1f).ToString("0.##") + " " + look.z.ToString("0.##") +
             " distance " + Math.Sqrt(nearestSquared).ToString("0.#") + " added=" + (_outline is not null) + " enabled=" + ForgeVisual.Outlines.Enabled;
@@ -462,7 +462,7 @@ internal static partial class WorldPass
         _presentHud.m_UIBlitterMaterial = _hud.m_UIBlitterMaterial;
         _presentHud.m_UIBlitterMaterial_Instance = _hudMaterial;
         _presentHud.enabled = true;
-        _standIn = ForgeCore.Frame.StandInForHud("EvtaNix.ForgeFrameGen", _hud, _presentHud, PresentedFrameStep);
+        _standIn = ForgeCore.Frame.StandInForHud(Plugin.Id, _hud, _presentHud, PresentedFrameStep);
         MipBias.Apply(Bias());
         _active = true;
         _reset = true;
