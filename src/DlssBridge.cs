@@ -245,7 +245,7 @@ internal static partial class DlssBridge
         if (generation == null || Plugin.FrameGeneration.Value == _generationFallbackWarned) return;
         _generationFallbackWarned = Plugin.FrameGeneration.Value;
         var generationReason = generation == FrameGenerationMethod.DLSS
-            ? FrameGenerationDlssMissing().Item2 : "see the bridge's error lines above";
+            ? FrameGenerationDlssMissing().reason : "see the bridge's error lines above";
         Plugin.Info.LogWarning($"framegen-frame-generation-fallback: " +
             $"{(Plugin.FrameGeneration.Value == FrameGenerationMethod.Auto ? "Auto wanted " : "picked ")}{generation} frame generation, which cannot run on this PC ({generationReason}); " +
             $"{(generation == FrameGenerationMethod.DLSS ? "AMD FSR" : "DLSS")} frame generation runs instead.");

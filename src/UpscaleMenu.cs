@@ -210,7 +210,7 @@ internal static class UpscaleMenu
         Bridged() && Backend() == (int)DlssBridge.BackendKind.Vulkan;
 
     private static bool DlssRuns() => Available() &&
-                                      DlssBridge.Upscaler().Item1 == UpscalerMethod.DLSS;
+                                      DlssBridge.Upscaler().method == UpscalerMethod.DLSS;
 
     private static UIText UpscalerHint()
     {
@@ -279,7 +279,7 @@ internal static class UpscaleMenu
                 : UIText.Key(Plugin.FrameGeneration.Value == FrameGenerationMethod.Auto
                         ? "generation.auto.fallback"
                         : "generation.fallback.dlss",
-                    MissingText(DlssBridge.FrameGenerationDlssMissing().Item1, true));
+                    MissingText(DlssBridge.FrameGenerationDlssMissing().missing, true));
         return UIText.Key(DlssBridge.Generating
             ? "generation.running" : "generation.waiting",
             GenerationBrand(Backend()));

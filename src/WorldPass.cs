@@ -52,7 +52,7 @@ internal static partial class WorldPass
     static int _lastFrame = -1;
     static float _signJitterX = 1f, _signJitterY = 1f, _signMotionX = 1f, _signMotionY = 1f;
     static int _flipRows = 1;
-    static readonly Dictionary<string, (double, int)> ProbeLast = new();
+    static readonly Dictionary<string, (double signature, int frame)> ProbeLast = new();
     static readonly Dictionary<(int, int, TextureFormat), Texture2D> ProbeReadback = new();
 
     #endregion
@@ -132,7 +132,7 @@ internal static partial class WorldPass
     {
         var camera = _camera != null && !_camera.WasCollected ? _camera : null;
         var clusteredRendering = ClusteredRendering.Current;
-        return "status=" + DlssBridge.Status + " upscaler=" + DlssBridge.Upscaler().Item2 +
+        return "status=" + DlssBridge.Status + " upscaler=" + DlssBridge.Upscaler().reason +
             " evaluations=" + DlssBridge.Evaluations + " active=" + _active + " mode=" + Plugin.Mode.Value +
             " render=" + _renderWidth + "x" + _renderHeight + " output=" + _outputWidth + "x" + _outputHeight +
             " phases=" + _phases + " target=" + (camera?.targetTexture == null ? "screen" : camera.targetTexture.width + "x" + camera.targetTexture.height) +
@@ -327,8 +327,8 @@ internal static partial class WorldPass
         }
         text.Append(width).Append('x').Append(height).Append(" nonZero=").Append(nonZero);
         bool seen = ProbeLast.TryGetValue(name, out var last);
-        text.Append(" changed=").Append(seen ? Math.Abs(last.Item1 - signature) > 1e-6 ? "yes" : "no" : "first")
-            .Append(seen ? "@" + (Time.frameCount - last.Item2) + "f" : "");
+        text.Append(" changed=").Append(seen ? Math.Abs(last.signature - signature) > 1e-6 ? "yes" : "no" : "first")
+            .Append(seen ? "@" + (Time.frameCount - last.frame) + "f" : "");
         ProbeLast[name] = (signature, Time.frameCount);
         for (int channel = 0; channel < 4; channel++)
         {
