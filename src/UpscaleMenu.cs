@@ -174,7 +174,7 @@ internal static class UpscaleMenu
         else if (System.Enum.TryParse(row, out UpscalerMethod method))
             Plugin.Upscaler.Value = method;
         else
-            Plugin.Mode.Value = (DlssMode)System.Enum.Parse(typeof(DlssMode), row);
+            Plugin.Mode.Value = System.Enum.Parse<DlssMode>(row);
         var (running, _, _) = DlssBridge.Upscaler();
         return "upscaler=" + Plugin.Upscaler.Value + " running=" + running +
                " mode=" + Plugin.Mode.Value +

@@ -153,7 +153,7 @@ internal static partial class WorldPass
     /// </summary>
     internal static string SetMode(string mode)
     {
-        Plugin.Mode.Value = (DlssMode)Enum.Parse(typeof(DlssMode), mode);
+        Plugin.Mode.Value = Enum.Parse<DlssMode>(mode);
         return Readback();
     }
 
