@@ -253,15 +253,15 @@ internal static partial class DlssBridge
 
     private static void ReportChoice()
     {
-        var (method, reason, unavailable) = Upscaler();
+        var (method, reason, fellBack) = Upscaler();
         // An unchanged reason string is never logged twice in a row.
         if (reason == _reportedChoice) return;
         _reportedChoice = reason;
         // The fallback warning is given at most once until Restart clears _fallbackWarned. Later
         // fallback reasons reach the log only in developer mode.
-        if (unavailable && !_fallbackWarned)
+        if (fellBack && !_fallbackWarned)
             Plugin.Info.LogWarning($"framegen-upscaler-fallback: {reason}");
-        _fallbackWarned |= unavailable;
+        _fallbackWarned |= fellBack;
         if (ForgeCore.Log.Developer)
             Plugin.Info.LogInfo($"framegen-upscaler-selected: {method}; {reason}");
     }

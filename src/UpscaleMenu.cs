@@ -218,10 +218,10 @@ internal static class UpscaleMenu
             return UpscalerOff;
         if (!Available())
             return NoDlss;
-        var (method, _, running) = DlssBridge.Upscaler();
+        var (method, _, fellBack) = DlssBridge.Upscaler();
         if (method == UpscalerMethod.Off)
             return UpscalerText;
-        if (!running)
+        if (!fellBack)
             return UIText.Key("upscaler.running", Brand(method));
         if (method == UpscalerMethod.DLSS)
             return UIText.Key("upscaler.fallback",
