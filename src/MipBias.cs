@@ -37,9 +37,8 @@ internal static class MipBias
         Interface.Clear();
         foreach (var o in Resources.FindObjectsOfTypeAll(Il2CppType.Of<Sprite>()))
         {
-            var s = o.TryCast<Sprite>();
-            var sprite = s?.texture;
-            if (sprite != null) Interface.Add(sprite.Pointer);
+            var texture = o.TryCast<Sprite>()?.texture;
+            if (texture != null) Interface.Add(texture.Pointer);
         }
         // Only textures found in this pass carry into the new map. A texture no longer found drops
         // out of it.
