@@ -47,7 +47,7 @@ internal static unsafe partial class DlssBridge
     }
 
     /// <summary>The upscaler's state, as the native side answers.</summary>
-    internal static State Status => Loaded ? (State)_read(0) : State.Unknown;
+    internal static State Status => Loaded ? (State)_read(0) : State.Idle;
     internal static int PresentState => Loaded ? _read(1) : 0;
     internal static int FrameGenerationBackend => Loaded ? _read(2) : 0;
     internal static bool Generating => Loaded && _read(3) != 0;

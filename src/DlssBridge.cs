@@ -118,13 +118,6 @@ internal static partial class DlssBridge
         Unavailable,
         Failed,
         ForeignLibrary,
-        /// <summary>
-        /// The names UpscaleMenu reads, joined to the states they stand for: not initialized yet, a
-        /// feature the library does not hold, a method this card cannot run.
-        /// </summary>
-        Unknown = Idle,
-        BadFeature = ForeignLibrary,
-        Unsupported = Unavailable,
     }
 
     /// <summary>

@@ -188,14 +188,14 @@ internal static class UpscaleMenu
     {
         if (!DlssBridge.Loaded)
             return false;
-        // Initialization is attempted only while the status is still Unknown and the upscaler is
+        // Initialization is attempted only while the status is still Idle and the upscaler is
         // on, so showing the page with the upscaler off never starts it.
-        if (DlssBridge.Status == DlssBridge.State.Unknown && Plugin.UpscalerOn)
+        if (DlssBridge.Status == DlssBridge.State.Idle && Plugin.UpscalerOn)
             DlssBridge.Initialize(Texture2D.whiteTexture);
         DlssBridge.State state = DlssBridge.Status;
-        // Any state other than these three counts as available, including Unknown when
+        // Any state other than these three counts as available, including Idle when
         // initialization has not moved it.
-        return state != DlssBridge.State.BadFeature && state != DlssBridge.State.Unsupported &&
+        return state != DlssBridge.State.ForeignLibrary && state != DlssBridge.State.Unavailable &&
                state != DlssBridge.State.Failed;
     }
 

@@ -28,8 +28,8 @@ internal static partial class WorldPass
         var world = WorldCamera();
         if (world == null || camera.Pointer != world.Pointer) return;
         if (_active && camera.Pointer != _cameraPointer) Stop();
-        if (Plugin.UpscalerOn && DlssBridge.Status == DlssBridge.State.Unknown) DlssBridge.Initialize(Texture2D.whiteTexture);
-        if (!Plugin.UpscalerOn || DlssBridge.Status is DlssBridge.State.Failed or DlssBridge.State.BadFeature or DlssBridge.State.Unsupported)
+        if (Plugin.UpscalerOn && DlssBridge.Status == DlssBridge.State.Idle) DlssBridge.Initialize(Texture2D.whiteTexture);
+        if (!Plugin.UpscalerOn || DlssBridge.Status is DlssBridge.State.Failed or DlssBridge.State.ForeignLibrary or DlssBridge.State.Unavailable)
         {
             Stop();
             return;
