@@ -194,7 +194,7 @@ internal static partial class WorldPass
             var buffers = camera.GetCommandBuffers(e);
             if (buffers == null || buffers.Length == 0) continue;
             text.Append(" | ").Append(e).Append(':');
-            foreach (var command in buffers!)
+            foreach (var command in buffers)
                 text.Append(" [").Append(command.name).Append(' ').Append(command.sizeInBytes).Append("B]");
         }
         return text.ToString();
