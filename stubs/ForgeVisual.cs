@@ -1,4 +1,5 @@
-// Stand-in for ForgeVisual, the maker's outline library: outlines kept per enemy until removed.
+// Stand-in for ForgeVisual, the maker's outline library: a plain one that draws nothing; an outline is a
+// handle until removed.
 using Enemies;
 
 namespace ForgeVisual
@@ -7,19 +8,13 @@ namespace ForgeVisual
 
     public sealed class OutlineHandle
     {
-        public void Remove() => Outlines.Drawn.Remove(this);
+        public void Remove() { }
     }
 
     public static class Outlines
     {
-        internal static readonly List<OutlineHandle> Drawn = new();
         public static bool Enabled => true;
 
-        public static OutlineHandle Add(string owner, EnemyAgent enemy, OutlineColor color, int priority, float pulse, bool throughWalls)
-        {
-            var handle = new OutlineHandle();
-            Drawn.Add(handle);
-            return handle;
-        }
+        public static OutlineHandle Add(string owner, EnemyAgent enemy, OutlineColor color, int priority, float pulse, bool throughWalls) => new();
     }
 }
