@@ -52,8 +52,8 @@ internal static unsafe partial class DlssBridge
     internal static int FrameGenerationBackend => Loaded ? _read(2) : 0;
     internal static bool Generating => Loaded && _read(3) != 0;
     internal static int Evaluations => Loaded ? _read(4) : 0;
-    internal static string Counters() => Read(1, ChoiceBuffer);
-    internal static string FrameGeneration() => Read(2, ReasonBuffer);
+    internal static string Counters() => Read(1, CountersBuffer);
+    internal static string FrameGeneration() => Read(2, FrameGenerationBuffer);
 
     private static string Read(int what, byte[] buffer)
     {

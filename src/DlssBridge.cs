@@ -262,8 +262,8 @@ internal static partial class DlssBridge
     /// <summary>Scratch for the bridge's global result lines.</summary>
     private static readonly byte[] MessageBuffer = new byte[1024];
     private static readonly byte[] MissingBuffer = new byte[512];
-    private static readonly byte[] ReasonBuffer = new byte[512];
-    private static readonly byte[] ChoiceBuffer = new byte[1024];
+    private static readonly byte[] FrameGenerationBuffer = new byte[512];
+    private static readonly byte[] CountersBuffer = new byte[1024];
 
     /// <summary>Whether the bridge has committed a frame on the DLSS path.</summary>
     internal static bool Bridged => PresentState == (int)State.Running;
