@@ -320,10 +320,8 @@ namespace UnityEngine.Rendering
 
     public readonly struct RenderTargetIdentifier
     {
-        private readonly Texture _texture;
-        private readonly BuiltinRenderTextureType _type;
-        public RenderTargetIdentifier(BuiltinRenderTextureType type) => _type = type;
-        public RenderTargetIdentifier(Texture texture) => _texture = texture;
+        public RenderTargetIdentifier(BuiltinRenderTextureType type) { }
+        public RenderTargetIdentifier(Texture texture) { }
     }
 
     /// <summary>Records its blits (no pixels) and plugin events; executing calls each plugin event
